@@ -5,7 +5,7 @@ using System.IO;
 
 namespace D3DView
 {
-	class BitmapTools
+	public class BitmapTools
 	{
 		/// <summary>
 		/// The whole source is the source rectangle, so it gets clipped to the size of the

@@ -60,6 +60,47 @@ namespace D3DView
 		#endregion
     }
 
+	/// <summary>
+	/// The flags of DISPLAY_DEVICE.StateFlags that User32 reads.
+	/// </summary>
+	[Flags]
+	enum DisplayDeviceStateFlags
+	{
+		AttachedToDesktop = 0x1,
+		PrimaryDevice = 0x4
+	}
+
+	/// <summary>
+	/// The Win32 DISPLAY_DEVICE structure (ANSI), 424 bytes, filled by EnumDisplayDevices.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
+	struct DISPLAY_DEVICE
+	{
+		public int cb;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+		public string DeviceName;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+		public string DeviceString;
+		public DisplayDeviceStateFlags StateFlags;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+		public string DeviceID;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+		public string DeviceKey;
+	}
+
+	/// <summary>
+	/// The Win32 DEVMODE structure (ANSI), 156 bytes, filled by EnumDisplaySettings. Only the
+	/// display fields that User32 reads are declared, each at its Win32 offset.
+	/// </summary>
+	[StructLayout(LayoutKind.Explicit, Size = 156)]
+	struct DEVMODE
+	{
+		[FieldOffset(44)] public int dmPositionX;
+		[FieldOffset(48)] public int dmPositionY;
+		[FieldOffset(108)] public int dmPelsWidth;
+		[FieldOffset(112)] public int dmPelsHeight;
+	}
+
 	public class User32
 	{
 		public class DisplayDevice
