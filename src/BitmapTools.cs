@@ -360,8 +360,8 @@ namespace D3DView
 
         /// <summary>
         /// Bilinear blend of the four neighbouring 32-bit pixels, done separately per byte, alpha
-        /// included. The weights are the distance to the next integer: at x = 2.25, k2 = 0.75 goes
-        /// to the left pixel and 0.25 to the right one.
+        /// included. The left (upper) pixel weighs one less the fraction: at x = 2.25, k2 = 0.75
+        /// goes to the left pixel and 0.25 to the right one.
         /// </summary>
         unsafe public static void ResizeBitmapBilinear(RawBitmap source, RawBitmap destination)
         {
@@ -392,8 +392,8 @@ namespace D3DView
                 {
                     double x = j * dWidth;
 
-                    double k1 = Math.Ceiling(y) - y;
-                    double k2 = Math.Ceiling(x) - x;
+                    double k1 = 1 - (y - Math.Floor(y));
+                    double k2 = 1 - (x - Math.Floor(x));
                     int retColor = 0;
 
                     int ptrOffset = ptrOffsets[j];
@@ -602,7 +602,7 @@ namespace D3DView
                     for (int x = 0; x < destWidth - 1; x++)
                     {
                         *ptr2++ = *((Int32*)ptr1);
-                        ptr1 += ptrOffsets[x];
+                        ptr1 += ptrOffsets[x + 1];
 
                     }
                     *ptr2 = *ptr1 + (ptr1[1] << 8) + (ptr1[2] << 16);

@@ -193,6 +193,39 @@ namespace D3DView.Tests
 		}
 
 		[Fact]
+		public void ResizeBitmapBilinear_GivesWholePositionsAndMeansOfNeighbours()
+		{
+			Func<int, int, int> gradient = (x, y) => Opaque | (10 * y) << 8 | 10 * x;
+			RawBitmap same = Raw(4, 4, (x, y) => 0);
+			BitmapTools.ResizeBitmapBilinear(Raw(4, 4, gradient), same);
+			RawBitmap wide = Raw(8, 4, (x, y) => 0);
+			BitmapTools.ResizeBitmapBilinear(Bmp(4, 4, gradient), wide);
+			for (int y = 0; y < 4; y++)
+				for (int x = 0; x < 7; x++)
+				{
+					if (x < 4)
+						Assert.Equal(gradient(x, y), Pixel(same, x, y));
+					Assert.Equal(Opaque | (10 * y) << 8 | 5 * x, Pixel(wide, x, y));
+				}
+		}
+
+		[Fact]
+		public void CopyAndResizeBitmap_From24BitsPicksTheSameColumnsAs32Bits()
+		{
+			foreach (int width in new[] { 9, 3 })
+			{
+				RawBitmap src = new RawBitmap(width, 2, PixelFormat.Format24bppRgb);
+				for (int x = 0; x < width * 2; x++)
+					Marshal.WriteByte(src.Scan0, x * 3, (byte)(10 * x));
+				RawBitmap dst = Raw(6, 1, (x, y) => 0);
+				BitmapTools.CopyAndResizeBitmap(src, new Rectangle(0, 0, width, 1), dst, new Rectangle(0, 0, 6, 1));
+				double ratio = width / 6.0;
+				for (int x = 0; x < 6; x++)
+					Assert.Equal(10 * (int)(x * ratio), Pixel(dst, x, 0) & 0xFF);
+			}
+		}
+
+		[Fact]
 		public void CopyAndResizeBitmap_CopiesSameSizeRectangleAndScalesByPick()
 		{
 			RawBitmap src = Raw(4, 4, Distinct);
