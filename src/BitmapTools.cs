@@ -397,15 +397,17 @@ namespace D3DView
                     int retColor = 0;
 
                     int ptrOffset = ptrOffsets[j];
+                    // The last source column has no right neighbour, so it is blended with itself.
+                    int next = ptrOffset < sourceWidth - 1 ? 1 : 0;
                     byte* ptr1 = (byte*)(&scan0[startPtr + ptrOffset]);
-                    byte* ptr2 = (byte*)(&scan0[startPtr + ptrOffset + 1]);
+                    byte* ptr2 = (byte*)(&scan0[startPtr + ptrOffset + next]);
 
                     // On the last source row there is no row below, so only a horizontal blend is
                     // done.
                     if (start < sourceHeight - 1)
                     {
                         byte* ptr3 = (byte*)(&scan0[startPtr + clipWidth1 + ptrOffset]);
-                        byte* ptr4 = (byte*)(&scan0[startPtr + clipWidth1 + ptrOffset + 1]);
+                        byte* ptr4 = (byte*)(&scan0[startPtr + clipWidth1 + ptrOffset + next]);
                         for (int a = 0; a < 4; a++)
                             ((byte*)(&retColor))[a] =
                                 (byte)((ptr1[a] * k2 + ptr2[a] * (1 - k2)) * k1
@@ -559,10 +561,8 @@ namespace D3DView
                     }
                     else
                     {
-                        // The scaling branch indexes from the bitmap origins, not from the
-                        // rectangle offsets, so it writes to the top-left of the destination.
-                        Int32* tempScan1 = (Int32*)(void*)source.Scan0;
-                        Int32* tempScan2 = (Int32*)(void*)dest.Scan0;
+                        Int32* tempScan1 = scan1;
+                        Int32* tempScan2 = scan2;
 
                         int destWidth = destRect.Width; int destHeight = destRect.Height;
                         int[] ptrOffsets = new int[destWidth];
@@ -601,11 +601,12 @@ namespace D3DView
                     ptr1 = &scan1[y1];
                     for (int x = 0; x < destWidth - 1; x++)
                     {
-                        *ptr2++ = *((Int32*)ptr1);
+                        // 24-bit pixels carry no alpha, so each one is made opaque.
+                        *ptr2++ = *((Int32*)ptr1) | unchecked((int)0xFF000000);
                         ptr1 += ptrOffsets[x + 1];
 
                     }
-                    *ptr2 = *ptr1 + (ptr1[1] << 8) + (ptr1[2] << 16);
+                    *ptr2 = *ptr1 + (ptr1[1] << 8) + (ptr1[2] << 16) | unchecked((int)0xFF000000);
                 }
             }
         }
@@ -624,7 +625,9 @@ namespace D3DView
         {
 			BitmapData data1 = source.LockBits(new Rectangle(0, 0, source.Width, source.Height), ImageLockMode.ReadOnly, source.PixelFormat);
 
-			Common.MemCpy((void*)destination.Scan0, (void*)data1.Scan0, data1.Stride * data1.Height);
+			// The bitmap pads each row to four bytes, so the rows are copied one by one.
+			for (int y = 0; y < data1.Height; y++)
+				Common.MemCpy((byte*)destination.Scan0 + y * destination.Stride, (byte*)data1.Scan0 + y * data1.Stride, Math.Min(destination.Stride, data1.Stride));
 
 			source.UnlockBits(data1);
         }

@@ -17,7 +17,7 @@ namespace D3DView
 		public unsafe delegate void delegateMemCpy(void* des, void* src, int bytes);
 		public unsafe static delegateMemCpy MemCpy;
 
-        [DllImport("msvcrt.dll", EntryPoint = "memcpy")]
+        [DllImport("msvcrt.dll", EntryPoint = "memcpy", CallingConvention = CallingConvention.Cdecl)]
         public static extern unsafe int memcpy(void* b1, void* b2, int count);
 
 		[System.Runtime.InteropServices.DllImport("msvcrt.dll", EntryPoint = "memcmp", CallingConvention = CallingConvention.Cdecl)]

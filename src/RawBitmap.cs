@@ -88,7 +88,9 @@ namespace D3DView
 		{
 			Bitmap bmp = new Bitmap(width, height, format);
 			BitmapData data2 = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.WriteOnly, bmp.PixelFormat);
-			Common.MemCpy((void*)data2.Scan0, (void*)scan0, stride * height);
+			// The bitmap pads each row to four bytes, so the rows are copied one by one.
+			for (int y = 0; y < height; y++)
+				Common.MemCpy((byte*)data2.Scan0 + y * data2.Stride, (byte*)scan0 + y * stride, Math.Min(stride, data2.Stride));
 			bmp.UnlockBits(data2);
 			return bmp;
 		}

@@ -56,6 +56,11 @@ namespace D3DView.Tests
 			raw.Dispose();
 			raw.Dispose();
 			Assert.Equal(IntPtr.Zero, raw.Scan0);
+
+			RawBitmap packed = new RawBitmap(3, 2, PixelFormat.Format24bppRgb);
+			for (int i = 0; i < 18; i++)
+				Marshal.WriteByte(packed.Scan0, i, (byte)(10 * i));
+			Assert.Equal(Color.FromArgb(170, 160, 150).ToArgb(), packed.ToBitmap().GetPixel(2, 1).ToArgb());
 		}
 
 		[Fact]
@@ -86,6 +91,12 @@ namespace D3DView.Tests
 			BitmapTools.CopyBitmap(Bmp(3, 3, Distinct), fromBitmap);
 			Assert.Equal(Distinct(2, 2), Pixel(fromRaw, 2, 2));
 			Assert.Equal(Distinct(2, 2), Pixel(fromBitmap, 2, 2));
+
+			Bitmap rgb = new Bitmap(3, 2, PixelFormat.Format24bppRgb);
+			rgb.SetPixel(0, 1, Color.FromArgb(3, 2, 1));
+			RawBitmap packed = new RawBitmap(3, 2, PixelFormat.Format24bppRgb);
+			BitmapTools.CopyBitmap(rgb, packed);
+			Assert.Equal(new byte[] { 1, 2, 3 }, new[] { Marshal.ReadByte(packed.Scan0, 9), Marshal.ReadByte(packed.Scan0, 10), Marshal.ReadByte(packed.Scan0, 11) });
 		}
 
 		[Fact]
@@ -201,11 +212,11 @@ namespace D3DView.Tests
 			RawBitmap wide = Raw(8, 4, (x, y) => 0);
 			BitmapTools.ResizeBitmapBilinear(Bmp(4, 4, gradient), wide);
 			for (int y = 0; y < 4; y++)
-				for (int x = 0; x < 7; x++)
+				for (int x = 0; x < 8; x++)
 				{
 					if (x < 4)
 						Assert.Equal(gradient(x, y), Pixel(same, x, y));
-					Assert.Equal(Opaque | (10 * y) << 8 | 5 * x, Pixel(wide, x, y));
+					Assert.Equal(x < 7 ? Opaque | (10 * y) << 8 | 5 * x : gradient(3, y), Pixel(wide, x, y));
 				}
 		}
 
@@ -221,7 +232,10 @@ namespace D3DView.Tests
 				BitmapTools.CopyAndResizeBitmap(src, new Rectangle(0, 0, width, 1), dst, new Rectangle(0, 0, 6, 1));
 				double ratio = width / 6.0;
 				for (int x = 0; x < 6; x++)
+				{
 					Assert.Equal(10 * (int)(x * ratio), Pixel(dst, x, 0) & 0xFF);
+					Assert.Equal(Opaque, Pixel(dst, x, 0) & Opaque);
+				}
 			}
 		}
 
@@ -239,6 +253,11 @@ namespace D3DView.Tests
 			BitmapTools.CopyAndResizeBitmap(Raw(9, 4, Distinct), new Rectangle(0, 0, 9, 4), scaled, new Rectangle(0, 0, 6, 2));
 			for (int x = 0; x < 6; x++)
 				Assert.Equal(Distinct((int)(x * 1.5), 2), Pixel(scaled, x, 1));
+
+			RawBitmap offset = Raw(4, 2, (x, y) => 0);
+			BitmapTools.CopyAndResizeBitmap(Raw(9, 4, Distinct), new Rectangle(3, 2, 4, 2), offset, new Rectangle(2, 1, 2, 1));
+			Assert.Equal(Distinct(5, 2), Pixel(offset, 3, 1));
+			Assert.Equal(0, Pixel(offset, 0, 0));
 
 			RawBitmap other = new RawBitmap(4, 4, PixelFormat.Format24bppRgb);
 			Marshal.WriteByte(other.Scan0, 0, 42);
