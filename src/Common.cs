@@ -140,9 +140,8 @@ namespace D3DView
 				if (!getOnlyAttached || device.attached)
 				{
 					DEVMODE dm = new DEVMODE();
-					// dmPositionX is assigned twice and dmPositionY is not reset here. If
-					// EnumDisplaySettings fails, the rectangle keeps these start values.
-					dm.dmPositionX = dm.dmPositionX = dm.dmPelsWidth = dm.dmPelsHeight = 0;
+					// If EnumDisplaySettings fails, the rectangle keeps these start values.
+					dm.dmPositionX = dm.dmPositionY = dm.dmPelsWidth = dm.dmPelsHeight = 0;
 					EnumDisplaySettings(device.name, ENUM_CURRENT_SETTINGS, ref dm);
 					device.rect = new Rectangle(dm.dmPositionX, dm.dmPositionY, dm.dmPelsWidth, dm.dmPelsHeight);
 					ret.Add(device);
