@@ -39,14 +39,14 @@ namespace D3DView
             byte* scan11 = (byte*)scan1 + (dstRect.Y * dstBitmap.Stride + dstRect.X * bpp);
             byte* scan22 = (byte*)scan2 + (srcRect.Y * srcBitmap.Stride + srcRect.X * bpp);
 
-            int count = srcRect.Width * GetBytesPerPixel(srcBitmap.PixelFormat);
+            int count = srcRect.Width * bpp;
             // An unsupported format gives 0 bytes per pixel, so nothing is copied and the
             // destination comes back unchanged.
             if (count == 0) return dstBitmap;
             for (int i = 0; i < srcRect.Height; i++)
-                Common.MemCpy((void*)&scan11[i * dstBitmap.Stride],
-                                (void*)&scan22[i * srcBitmap.Stride],
-                                (int)count);
+                Common.MemCpy(&scan11[i * dstBitmap.Stride],
+                                &scan22[i * srcBitmap.Stride],
+                                count);
 
             return dstBitmap;
         }
@@ -100,8 +100,8 @@ namespace D3DView
                 IntPtr ptr2 = srcBitmap.Scan0;
                 int bpp = GetBytesPerPixel(srcBitmap.PixelFormat);
 
-                void* scan1 = (void*)ptr1.ToPointer(); // we have to use pointer arithmetics outside of "fixed(){}" blocks
-                void* scan2 = (void*)ptr2.ToPointer();
+                void* scan1 = ptr1.ToPointer(); // we have to use pointer arithmetics outside of "fixed(){}" blocks
+                void* scan2 = ptr2.ToPointer();
 
                 byte* pDst = (byte*)scan1 + (dstRect.Y * dstBitmap.Stride + dstRect.X * bpp);
                 byte* pSrc = (byte*)scan2 + (srcRect.Y * srcBitmap.Stride + srcRect.X * bpp);
@@ -183,7 +183,7 @@ namespace D3DView
 			{
 				ptr1 = &scan1[j + startX];
 				ptr2 = &scan2[j + startX];
-				if (Common.memcmp((void*)ptr1, (void*)ptr2, count) != 0)
+				if (Common.memcmp(ptr1, ptr2, count) != 0)
 					return true;
 			}
 			return false;
@@ -282,8 +282,8 @@ namespace D3DView
 
             int width = destination.Width; int height = destination.Height;
 
-            Int32* scan0 = (Int32*)(void*)data1.Scan0;
-            Int32* scan1 = (Int32*)(void*)data2.Scan0;
+            Int32* scan0 = (Int32*)data1.Scan0;
+            Int32* scan1 = (Int32*)data2.Scan0;
 
             int clipWidth1 = data1.Stride / 4;
             int clipWidth2 = data2.Stride / 4;
@@ -324,8 +324,8 @@ namespace D3DView
             int destWidth = destination.Width; int destHeight = destination.Height;
             double dWidth = (double)source.Width / destWidth; double dHeight = (double)source.Height / destHeight;
 
-            Int32* scan0 = (Int32*)(void*)source.Scan0;
-            Int32* scan1 = (Int32*)(void*)destination.Scan0;
+            Int32* scan0 = (Int32*)source.Scan0;
+            Int32* scan1 = (Int32*)destination.Scan0;
 
             int[] ptrOffsets = new int[destWidth];
             for (int i = 0; i < destWidth; i++)
@@ -373,8 +373,8 @@ namespace D3DView
             double dHeight = (double)sourceHeight / destHeight;
 
 
-            Int32* scan0 = (Int32*)(void*)source.Scan0;
-            Int32* scan1 = (Int32*)(void*)destination.Scan0;
+            Int32* scan0 = (Int32*)source.Scan0;
+            Int32* scan1 = (Int32*)destination.Scan0;
 
             int[] ptrOffsets = new int[destWidth];
             for (int i = 0; i < destWidth; i++)
@@ -546,8 +546,8 @@ namespace D3DView
             {
                 if (dest.PixelFormat == PixelFormat.Format32bppArgb)
                 {
-                    Int32* scan1 = (Int32*)(void*)source.Scan0 + (sourceRect.Y * (source.Stride / 4) + sourceRect.X);
-                    Int32* scan2 = (Int32*)(void*)dest.Scan0 + (destRect.Y * (dest.Stride / 4) + destRect.X);
+                    Int32* scan1 = (Int32*)source.Scan0 + (sourceRect.Y * (source.Stride / 4) + sourceRect.X);
+                    Int32* scan2 = (Int32*)dest.Scan0 + (destRect.Y * (dest.Stride / 4) + destRect.X);
 
                     if ((destRect.Width == sourceRect.Width) && (destRect.Height == sourceRect.Height))
                     {
@@ -556,14 +556,11 @@ namespace D3DView
                         int size = sourceRect.Width * 4;
                         for (int i = 0; i < sourceRect.Height; i++)
                         {
-                            Common.MemCpy((void*)&scan2[i * destClipWidth], (void*)&scan1[i * sourceClipWidth], size);
+                            Common.MemCpy(&scan2[i * destClipWidth], &scan1[i * sourceClipWidth], size);
                         }
                     }
                     else
                     {
-                        Int32* tempScan1 = scan1;
-                        Int32* tempScan2 = scan2;
-
                         int destWidth = destRect.Width; int destHeight = destRect.Height;
                         int[] ptrOffsets = new int[destWidth];
                         for (int i = 0; i < destWidth; i++)
@@ -575,7 +572,7 @@ namespace D3DView
                             int y1 = (int)(dy * yratio) * (source.Stride / 4);
                             for (int x = 0; x < destWidth; x++)
                             {
-                                tempScan2[y2 + x] = tempScan1[y1 + ptrOffsets[x]];
+                                scan2[y2 + x] = scan1[y1 + ptrOffsets[x]];
                             }
                         }
                     }
@@ -583,8 +580,8 @@ namespace D3DView
             }
             if (source.PixelFormat == PixelFormat.Format24bppRgb && dest.PixelFormat == PixelFormat.Format32bppArgb)
             {
-                byte* scan1 = (byte*)(void*)source.Scan0 + (sourceRect.Y * source.Stride + sourceRect.X * ((int)3));
-                Int32* scan2 = (Int32*)(void*)dest.Scan0 + (destRect.Y * (dest.Stride / 4) + destRect.X);
+                byte* scan1 = (byte*)source.Scan0 + (sourceRect.Y * source.Stride + sourceRect.X * 3);
+                Int32* scan2 = (Int32*)dest.Scan0 + (destRect.Y * (dest.Stride / 4) + destRect.X);
                 int destWidth = destRect.Width; int destHeight = destRect.Height;
 
                 int[] ptrOffsets = new int[destWidth];

@@ -57,10 +57,10 @@ namespace D3DView
 			width = data1.Width;
 			height = data1.Height;
 			size = new Size(width, height);
-			stride = (data1.Stride);
-			format = (data1.PixelFormat);
+			stride = data1.Stride;
+			format = data1.PixelFormat;
 			// The pixel data is copied, so this object stays valid after the bitmap is unlocked.
-			scan0 = (System.Runtime.InteropServices.Marshal.AllocHGlobal(stride * height));
+			scan0 = System.Runtime.InteropServices.Marshal.AllocHGlobal(stride * height);
 
 			Common.MemCpy((void*)scan0, (void*)data1.Scan0, stride * height);
 
