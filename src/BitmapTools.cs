@@ -13,8 +13,8 @@ namespace D3DView
 		/// </summary>
 		public static RawBitmap CopyBitmap(RawBitmap srcBitmap, RawBitmap dstBitmap, Rectangle rect)
 		{
-            Rectangle rect2 = new Rectangle(0, 0, srcBitmap.Width, srcBitmap.Height);
-            return CopyBitmap(srcBitmap, rect2, dstBitmap, rect);
+            Rectangle srcRect = new Rectangle(0, 0, srcBitmap.Width, srcBitmap.Height);
+            return CopyBitmap(srcBitmap, srcRect, dstBitmap, rect);
 		}
 
         unsafe public static RawBitmap CopyBitmap(RawBitmap srcBitmap, Rectangle srcRect, RawBitmap dstBitmap, Rectangle dstRect)
@@ -36,16 +36,16 @@ namespace D3DView
             Int32* scan1 = (Int32*)ptr1.ToPointer(); // we have to use pointer arithmetics outside of "fixed(){}" blocks
             Int32* scan2 = (Int32*)ptr2.ToPointer();
             
-            byte* scan11 = (byte*)scan1 + (dstRect.Y * dstBitmap.Stride + dstRect.X * bpp);
-            byte* scan22 = (byte*)scan2 + (srcRect.Y * srcBitmap.Stride + srcRect.X * bpp);
+            byte* pDst = (byte*)scan1 + (dstRect.Y * dstBitmap.Stride + dstRect.X * bpp);
+            byte* pSrc = (byte*)scan2 + (srcRect.Y * srcBitmap.Stride + srcRect.X * bpp);
 
             int count = srcRect.Width * bpp;
             // An unsupported format gives 0 bytes per pixel, so nothing is copied and the
             // destination comes back unchanged.
             if (count == 0) return dstBitmap;
             for (int i = 0; i < srcRect.Height; i++)
-                Common.MemCpy(&scan11[i * dstBitmap.Stride],
-                                &scan22[i * srcBitmap.Stride],
+                Common.MemCpy(&pDst[i * dstBitmap.Stride],
+                                &pSrc[i * srcBitmap.Stride],
                                 count);
 
             return dstBitmap;
